@@ -43,6 +43,7 @@ namespace SydeBex
         [WebMethod(Description = "Returns the current time att the server hosting the Service. Format ex. 'yyyyy-MM-dd HH:mm:ss' or 'G'")]
         public string GetSiteTimeAsString(string dtFormat)
         {
+            WriteToEventLog("GetSiteTimeAsString called", EventLogEntryType.Information);
             if (string.IsNullOrEmpty(dtFormat)) { dtFormat = "G"; }
             return DateTime.Now.ToString(dtFormat);
         }
@@ -235,7 +236,7 @@ namespace SydeBex
 
                 AddNewComputer(NetBiosName, UUID, MacAddress, AddToCollID);
 
-            }catch(Exception e) { WriteToEventLog("DisableComputerAccount: " + e.Message, EventLogEntryType.Error); }
+            }catch(Exception e) { WriteToEventLog("ImportComputerToSCCM: " + e.Message, EventLogEntryType.Error); }
 
         }
 
@@ -1116,12 +1117,13 @@ namespace SydeBex
             {
                 foreach (WqlResultObject WQLobj in con.QueryProcessor.ExecuteQuery(WQL) as WqlQueryResultsObject)
                 {
+                    int tmpId = WQLobj["ResourceID"].IntegerValue;
+                    if (tmpId >= resourceID) continue;
+                    resourceID = tmpId;
                     ci.Name = WQLobj["Name"].StringValue;
                     ci.OperatingSystem = WQLobj["OperatingSystemNameandVersion"].StringValue;
                     ci.MacAddresses = WQLobj["MACAddresses"].StringArrayValue;
                     ci.UUID = WQLobj["SMBIOSGUID"].StringValue;
-                    int tmpId = WQLobj["ResourceID"].IntegerValue;
-                    resourceID = tmpId < resourceID ? tmpId : resourceID;
                 }
 
                 ci.ResourceId = resourceID != int.MaxValue ? resourceID.ToString() : null;
@@ -1143,12 +1145,13 @@ namespace SydeBex
             {
                 foreach (WqlResultObject WQLobj in con.QueryProcessor.ExecuteQuery(WQL) as WqlQueryResultsObject)
                 {
+                    int tmpId = WQLobj["ResourceID"].IntegerValue;
+                    if (tmpId >= resourceID) continue;
+                    resourceID = tmpId;
                     ci.Name = WQLobj["Name"].StringValue;
                     ci.OperatingSystem = WQLobj["OperatingSystemNameandVersion"].StringValue;
                     ci.MacAddresses = WQLobj["MACAddresses"].StringArrayValue;
                     ci.UUID = WQLobj["SMBIOSGUID"].StringValue;
-                    int tmpId = WQLobj["ResourceID"].IntegerValue;
-                    resourceID = tmpId < resourceID ? tmpId : resourceID;
                 }
 
                 ci.ResourceId = resourceID != int.MaxValue ? resourceID.ToString() : null;
@@ -1170,12 +1173,13 @@ namespace SydeBex
             {
                 foreach (WqlResultObject WQLobj in con.QueryProcessor.ExecuteQuery(WQL) as WqlQueryResultsObject)
                 {
+                    int tmpId = WQLobj["ResourceID"].IntegerValue;
+                    if (tmpId >= resourceID) continue;
+                    resourceID = tmpId;
                     ci.Name = WQLobj["Name"].StringValue;
                     ci.OperatingSystem = WQLobj["OperatingSystemNameandVersion"].StringValue;
                     ci.MacAddresses = WQLobj["MACAddresses"].StringArrayValue;
                     ci.UUID = WQLobj["SMBIOSGUID"].StringValue;
-                    int tmpId = WQLobj["ResourceID"].IntegerValue;
-                    resourceID = tmpId < resourceID ? tmpId : resourceID;
                 }
 
                 ci.ResourceId = resourceID != int.MaxValue ? resourceID.ToString() : null;
