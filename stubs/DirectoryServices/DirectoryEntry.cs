@@ -130,12 +130,7 @@ namespace System.DirectoryServices
 
         private List<string> Stored
         {
-            get
-            {
-                List<string> values;
-                if (!entry.Cache.TryGetValue(name, out values)) entry.Cache[name] = values = new List<string>();
-                return values;
-            }
+            get { return DirectoryStore.Values(entry.Cache, name); }
         }
 
         private List<object> Read()

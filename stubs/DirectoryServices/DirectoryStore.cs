@@ -50,7 +50,7 @@ namespace System.DirectoryServices
                 if (colon < 0) { entry = null; continue; }
                 string name = line.Substring(0, colon), value = line.Substring(colon + 1).Trim();
                 if (name == "dn") list.Add(entry = new LdapEntry { Dn = value });
-                else Values(entry, name).Add(value);
+                else Values(entry.Attributes, name).Add(value);
             }
             return list;
         }
@@ -69,10 +69,10 @@ namespace System.DirectoryServices
             File.WriteAllText(StorePath, ldif.ToString());
         }
 
-        public static List<string> Values(LdapEntry entry, string name)
+        public static List<string> Values(Dictionary<string, List<string>> attributes, string name)
         {
             List<string> values;
-            if (!entry.Attributes.TryGetValue(name, out values)) entry.Attributes[name] = values = new List<string>();
+            if (!attributes.TryGetValue(name, out values)) attributes[name] = values = new List<string>();
             return values;
         }
 
