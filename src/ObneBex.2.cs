@@ -608,8 +608,7 @@ namespace SydeBex
             {
                 AddToComputerManagedBy(CompName,UsrName);
             }
-            catch
-            { }
+            catch (Exception e) { WriteToEventLog("AddToManagedBy: " + e.Message, EventLogEntryType.Error); }
         }
 
         #region Calls in Progress...
@@ -632,7 +631,11 @@ namespace SydeBex
             ComputerID ResId = GetResource(CompName, CompUUID, CompMAC, con);
 
             if (ResId == null && !String.IsNullOrEmpty(UserName))
-                    return;
+            {
+                con.Close();
+                con.Dispose();
+                return;
+            }
 
             try
             {
@@ -643,9 +646,7 @@ namespace SydeBex
                 InParams.Add("TypeId", 1);
                 con.ExecuteMethod("SMS_UserMachineRelationship", "CreateRelationship", InParams);
             }
-            catch
-            {
-            }
+            catch (Exception e) { WriteToEventLog("CreateUDA for Computer: " + CompName + " User: " + UserName + " Error: " + e.Message, EventLogEntryType.Error); }
             con.Close();
             con.Dispose();
         }
@@ -673,6 +674,8 @@ namespace SydeBex
 
             if (ResId == null)
             {
+                con.Close();
+                con.Dispose();
                 return users;
             }
 
@@ -716,7 +719,7 @@ namespace SydeBex
                     lstOsdColl.Add(osdColl);
                 }
             }
-            catch (Exception e) { WriteToEventLog("GetFilteredCollectionList that starts with: " + StartsWith + " ends with: " + EndsWith + " Error: " + e.Message , EventLogEntryType.Error); return null; }
+            catch (Exception e) { WriteToEventLog("GetFilteredCollectionList that starts with: " + StartsWith + " ends with: " + EndsWith + " Error: " + e.Message , EventLogEntryType.Error); con.Close(); con.Dispose(); return null; }
 
             con.Close();
             con.Dispose();
@@ -757,6 +760,8 @@ namespace SydeBex
 
             if(ResId == null)
             {
+                con.Close();
+                con.Dispose();
                 return null;
             }
 
@@ -831,6 +836,8 @@ namespace SydeBex
 
             if (ResId == null)
             {
+                con.Close();
+                con.Dispose();
                 return;
             }
 
@@ -900,6 +907,8 @@ namespace SydeBex
 
                 if (ResId == null)
                 {
+                    con.Close();
+                    con.Dispose();
                     return;
                 }
 
@@ -935,6 +944,8 @@ namespace SydeBex
 
                 if (ResId == null)
                 {
+                    con.Close();
+                    con.Dispose();
                     return;
                 }
 
@@ -970,6 +981,8 @@ namespace SydeBex
 
             if (ResId == null)
             {
+                con.Close();
+                con.Dispose();
                 return;
             }
 
@@ -983,6 +996,8 @@ namespace SydeBex
                 IResultObject output = con.ExecuteMethod("SMS_Collection", "ClearLastNBSAdvForMachines", inParamsOSDPxe);
                 if (output == null || output["StatusCode"].IntegerValue != 0)
                 {
+                    con.Close();
+                    con.Dispose();
                     return;
                 }
             }
@@ -1003,6 +1018,8 @@ namespace SydeBex
             if (ResId == null)
             {
                 WriteToEventLog("DeleteCMResourceByName, no ResourceID found for Computer: " + sCompName, EventLogEntryType.Information);
+                con.Close();
+                con.Dispose();
                 return;
             }
 
@@ -1029,6 +1046,8 @@ namespace SydeBex
             if (ResIds == null)
             {
                 WriteToEventLog("DeleteDiscoveredComputersByName, no \"High\" ResourceIDs found for Computer: " + sCompName, EventLogEntryType.Information);
+                con.Close();
+                con.Dispose();
                 return;
             }
 
@@ -1318,7 +1337,15 @@ namespace SydeBex
             catch (SmsException e)
             {
                 WriteToEventLog("AddNewComputer, Error: " + e.Message, EventLogEntryType.Error);
+                con.Close();
+                con.Dispose();
                 return null;
+            }
+            catch (Exception)
+            {
+                con.Close();
+                con.Dispose();
+                throw;
             }
 
             con.Close();
@@ -1340,7 +1367,7 @@ namespace SydeBex
                     wmiCollectionObj.ExecuteMethod("RequestRefresh", inParamsRuleRefresh);
 
             }
-            catch { }
+            catch (Exception e) { WriteToEventLog("RefreshCollection for CollectionID: " + CollectionID + " Error: " + e.Message, EventLogEntryType.Error); }
 
             con.Close();
             con.Dispose();
@@ -1394,6 +1421,9 @@ namespace SydeBex
             if (sr == null)
             {
                 WriteToEventLog("No AD result for: " + objectName, EventLogEntryType.Error);
+                Domain.Close();
+                Domain.Dispose();
+                Searcher.Dispose();
                 return null;
             }
 
@@ -1408,6 +1438,9 @@ namespace SydeBex
             {
                 result = Entry.Guid.ToString();
             }
+
+            Entry.Close();
+            Entry.Dispose();
 
             Domain.Close();
             Domain.Dispose();
@@ -1463,6 +1496,9 @@ namespace SydeBex
             string CompDn = GetObjectDistinguishedName(objectClass.computer, returnType.distinguishedName, CompName, sLdapdomain);
             string UserDn = GetObjectDistinguishedName(objectClass.user, returnType.distinguishedName, User, sLdapdomain);
 
+            if (CompDn == null)
+                return;
+
             DirectoryEntry Compentry = new DirectoryEntry(CompDn);
             Compentry.Properties["ManagedBy"].Clear();
             Compentry.Properties["ManagedBy"].Add(UserDn.Remove(0, "LDAP://".Length));
@@ -1473,6 +1509,9 @@ namespace SydeBex
         private void UpdateComputerDescription(string CompName, string Description)
         {
             string CompDn = GetObjectDistinguishedName(objectClass.computer, returnType.distinguishedName, CompName, sLdapdomain);
+
+            if (CompDn == null)
+                return;
 
             try
             {

@@ -127,6 +127,11 @@ namespace ObneBex.Tests
             Assert.Empty(AppGroups("PC999", true)["Groups"].AsArray());
             Assert.False((bool)Call("ValidateMemberOf", new { UserName = "nobody", ADGroupName = "G-Sales" }));
             Assert.Empty(ComputerGroups("PC999"));
+
+            string root = Ldif().Split("\n\n")[0];
+            Call("AddToManagedBy", new { CompName = "PC999", UsrName = "bjones" });
+            Call("SetComputerDescription", new { CompName = "PC999", Description = "Typo" });
+            Assert.Equal(root, Ldif().Split("\n\n")[0]);
         }
     }
 }

@@ -78,6 +78,8 @@ namespace System.DirectoryServices
             lock (DirectoryStore.Sync)
             {
                 string newDn = newName + "," + newParent.Bind().Dn;
+                if (DirectoryStore.IsUnder(newParent.Bind().Dn, Bind().Dn))
+                    throw new COMException("An object cannot be moved into its own subtree.");
                 DirectoryStore.Relocate(Bind().Dn, newDn);
                 dn = newDn;
             }
