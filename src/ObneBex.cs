@@ -482,8 +482,8 @@ namespace SydeBex
             {
                 foreach (string s in GetPrimaryUsers(CompName, CompUUID, CompMAC))
                 {
-                    string userDn = LogonName(s);
-                    string UserObjDn = GetObjectDistinguishedName(objectClass.user, returnType.distinguishedName, userDn, sLdapdomain);
+                    string userName = LogonName(s);
+                    string UserObjDn = GetObjectDistinguishedName(objectClass.user, returnType.distinguishedName, userName, sLdapdomain);
                     List<string> tmpUsrMem = GetMemberOF(UserObjDn, false);
 
                     //Concat User Groups to Computer Groups
@@ -1277,7 +1277,7 @@ namespace SydeBex
 
         private int DeleteUnknownComputer(string Mac)
         {
-            int id = 0;
+            int deleted = 0;
 
             WqlConnectionManager con = new WqlConnectionManager();
             con.Connect(GetSiteServer());
@@ -1289,7 +1289,7 @@ namespace SydeBex
                 foreach (WqlResultObject WQLobj in con.QueryProcessor.ExecuteQuery(WQL) as WqlQueryResultsObject)
                 {
                     WQLobj.Delete();
-                    id++;
+                    deleted++;
                 }
             }
             catch(Exception e) { WriteToEventLog("DeleteUnknownComputer with Mac: " + Mac + " Error: " + e.Message, EventLogEntryType.Error); }
@@ -1297,7 +1297,7 @@ namespace SydeBex
             con.Close();
             con.Dispose();
 
-            return id;
+            return deleted;
         }
 
         
@@ -1568,11 +1568,11 @@ namespace SydeBex
             catch (Exception e) { WriteToEventLog("RemoveFromGroup Error: " + e.Message,EventLogEntryType.Error); }
         }
 
-        private List<String> GetMemberOF(string userDn, bool recursive)
+        private List<String> GetMemberOF(string objectDn, bool recursive)
         {
             List<string> memberOfValues = new List<string>();
 
-            return AttributeValuesMultiString("memberOf", userDn, memberOfValues, recursive);
+            return AttributeValuesMultiString("memberOf", objectDn, memberOfValues, recursive);
         }
 
         private List<string> AttributeValuesMultiString(string attributeName, string objectDn, List<string> valuesCollection, bool recursive)
@@ -1600,22 +1600,22 @@ namespace SydeBex
 
         private List<String> GetGroupDescriptions(string objectDn)
         {
-            List<string> memberOfValues = new List<string>();
+            List<string> descriptions = new List<string>();
             DirectoryEntry ent = new DirectoryEntry("LDAP://" + objectDn);
             IEnumerator ie = ent.Properties["description"].GetEnumerator();
 
             while (ie.MoveNext())
             {
-                if (ie.Current != null && !memberOfValues.Contains(ie.Current.ToString()))
+                if (ie.Current != null && !descriptions.Contains(ie.Current.ToString()))
                 {
-                    memberOfValues.Add(ie.Current.ToString());
+                    descriptions.Add(ie.Current.ToString());
                 }
             }
 
             ent.Close();
             ent.Dispose();
 
-            return memberOfValues;
+            return descriptions;
         }
 
         private void DisableComputer(string compDn)
