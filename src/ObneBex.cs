@@ -250,8 +250,7 @@ namespace SydeBex
         {
             WriteToEventLog("UpdateCollection called for Collections: " + CollectionID, EventLogEntryType.Information);
 
-            string[] tmpCollIDStr;
-            tmpCollIDStr = CollectionID.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] tmpCollIDStr = CollectionID.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
 
             try
             {
@@ -726,9 +725,9 @@ namespace SydeBex
 
             if (lstOsdColl.Count > 0)
             {
-                WriteToEventLog("Found " + lstOsdColl.Count().ToString() + " collections that starts with " + StartsWith + " and ends with " + EndsWith, EventLogEntryType.Information);
+                WriteToEventLog("Found " + lstOsdColl.Count + " collections that starts with " + StartsWith + " and ends with " + EndsWith, EventLogEntryType.Information);
 
-                return lstOsdColl.Count > 0 ? lstOsdColl : null;
+                return lstOsdColl;
             }
             else
                 return null;
@@ -1012,8 +1011,7 @@ namespace SydeBex
             WqlConnectionManager con = new WqlConnectionManager();
             con.Connect(GetSiteServer());
 
-            ComputerID ResId = null;
-            ResId = GetResource(sCompName, null, null, con);
+            ComputerID ResId = GetResource(sCompName, null, null, con);
 
             if (ResId == null)
             {
