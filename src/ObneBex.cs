@@ -1445,7 +1445,7 @@ namespace SydeBex
 
             Searcher.Dispose();
 
-            WriteToEventLog("Found DN for: " + objectName + ": " + result.Remove(0,"LDAP://".Length), EventLogEntryType.Information);
+            WriteToEventLog("Found DN for: " + objectName + ": " + result.Replace("LDAP://", ""), EventLogEntryType.Information);
             return result;
         }
 
